@@ -5,6 +5,7 @@ using DaldaVik.Licensing;
 using DaldaVik.Platform;
 using DaldaVik.Settings;
 using DaldaVik.Time;
+using ImageConverter = DaldaVik.Conversion.ImageConverter;
 
 namespace DaldaVik.App;
 
@@ -413,7 +414,7 @@ internal sealed class AppHost : IDisposable
     /// settings logic applied. Returns the result so a command-line caller
     /// (the test suite) can observe it without going through the tray.
     /// </summary>
-    public ConversionResult ConvertFile(string path, OutputFormat? format, bool notify,
+    public ConversionResult ConvertFile(string path, OutputFormat? format = null, bool notify = false,
         CancellationToken cancellationToken = default, int? jpegQuality = null, int? maxLongEdge = null, bool? removeGps = null,
         bool reconvertExisting = false)
     {
@@ -815,7 +816,7 @@ internal sealed class AppHost : IDisposable
                         Thread.Sleep(50);
                         AbsorbQueue();
                     }
-                    batch = new BatchFileList(new[] { session.Path }, allowSelected: true);
+                    batch = new BatchFileList(new[] { session.Path }, keepOpen: true);
                     batchStarted = true;
                     batchWasRunning = true;
                     // The batch starts with just the current file; the rest of the session is

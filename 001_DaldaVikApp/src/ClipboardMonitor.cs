@@ -132,6 +132,45 @@ internal sealed class ClipboardMonitor : IDisposable
         }
     }
 
+    /// <summary>
+    /// The tray's "Convert clipboard image": takes any picture on the clipboard, linked or not, and
+    /// returns the message to show. Keeps the sequence bookkeeping Poll keeps, so the next tick does
+    /// not offer the same content again.
+    /// </summary>
+    public string ConvertNow()
+    {
+        if (_busy) return "AllToJPG is already converting the clipboard.";
+        _busy = true;
+        LastOutputPath = null;
+        try
+        {
+            try { _lastSequence = NativeMethods.GetClipboardSequenceNumber(); } catch (Exception) { }
+            if (!TryRead(manual: true, out Candidate? candidate, out bool alreadyConverted))
+            {
+                _pending = null;
+                return alreadyConverted
+                    ? "The clipboard already holds the picture AllToJPG converted."
+                    : "There is no picture on the clipboard to convert.";
+            }
+            return Commit(candidate!);
+        }
+        catch (ExternalException)
+        {
+            _lastSequence = 0;
+            return "Another app is using the clipboard. Try again in a moment.";
+        }
+        catch (Exception exception)
+        {
+            AppLog.Write(_host.Root, "Clipboard: " + exception.Message);
+            return "Couldn't read the clipboard. " + exception.Message;
+        }
+        finally
+        {
+            _busy = false;
+            RememberSequence();
+        }
+    }
+
     /// <summary>A notification that names the saved file opens its folder when clicked.</summary>
     public void NotifyResult(string message)
     {

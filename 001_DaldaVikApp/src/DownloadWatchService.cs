@@ -72,7 +72,7 @@ internal sealed class DownloadWatchService : IDisposable
         {
             // Exceptions are swallowed because nothing observes this task; the path is always
             // released so later events can requeue it.
-            try { if (await FileSettler.WaitForExclusiveAccessAsync(path).ConfigureAwait(false)) await _onFile(path).ConfigureAwait(false); }
+            try { if (await StableFile.WaitUntilStableAsync(path, TimeSpan.FromMinutes(2), CancellationToken.None).ConfigureAwait(false)) await _onFile(path).ConfigureAwait(false); }
             catch (Exception) { }
             finally { _inflight.TryRemove(path, out _); }
         });

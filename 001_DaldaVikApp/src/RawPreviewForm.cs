@@ -5,8 +5,6 @@ using DaldaVik.Settings;
 
 namespace DaldaVik.App;
 
-internal enum RawPreviewChoice { Convert, ConvertAll, Skip, CancelAll }
-
 internal sealed class RawPreviewForm : Form
 {
     private readonly Func<CancellationToken, RawPreview> _loader;
@@ -33,7 +31,7 @@ internal sealed class RawPreviewForm : Form
     /// Skip is the default, so closing the window without a button reports Skip.
     /// </summary>
     public RawPreviewChoice Choice { get; private set; } = RawPreviewChoice.Skip;
-    public OutputFormat Format => _png.Checked ? OutputFormat.Png : OutputFormat.Jpg;
+    public OutputFormat Format => _png.Checked ? OutputFormat.Png : OutputFormat.Jpeg;
 
     public RawPreviewForm(
         string path,

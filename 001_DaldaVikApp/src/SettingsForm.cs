@@ -118,7 +118,7 @@ internal sealed class SettingsForm : Form
 			{
 				// Clear the taskbar progress, or Windows keeps showing the last state after the
 				// window closes.
-				TaskbarProgress.Set(Handle, 0, 1, TaskbarProgressState.NoProgress);
+				TaskbarProgress.Set(Handle, 0, 1, TaskbarProgressState.None);
 			}
 		};
 
@@ -421,6 +421,12 @@ internal sealed class SettingsForm : Form
 		_conversionFile.Width = _conversionBar.Width;
 	}
 
+	/// <summary>
+	/// Mono's WinForms has no Control.LogicalToDeviceUnits and draws at 96 dpi, so a logical unit
+	/// is a device unit.
+	/// </summary>
+	private static int LogicalToDeviceUnits(int value) => value;
+
 	private void OnConversionStarted()
 	{
 		RunOnUi(() => ShowConversion(_host.CurrentProgress));
@@ -501,7 +507,7 @@ internal sealed class SettingsForm : Form
 		ReserveConversion(SummaryHeight);
 		if (IsHandleCreated)
 		{
-			TaskbarProgress.Set(Handle, 0, 1, TaskbarProgressState.NoProgress);
+			TaskbarProgress.Set(Handle, 0, 1, TaskbarProgressState.None);
 		}
 	}
 
@@ -514,7 +520,7 @@ internal sealed class SettingsForm : Form
 		_bottomStack.Height = FooterHeight;
 		if (IsHandleCreated)
 		{
-			TaskbarProgress.Set(Handle, 0, 1, TaskbarProgressState.NoProgress);
+			TaskbarProgress.Set(Handle, 0, 1, TaskbarProgressState.None);
 		}
 	}
 
@@ -1450,7 +1456,7 @@ internal sealed class SettingsForm : Form
 		PlaceHeaderStatus();
 		_licenseHeadline.Text = license.Headline;
 		_licenseDetail.Text = license.Detail;
-		_licenseHeadline.ForeColor = license.Kind == EntitlementKind.AccessEnded ? Theme.Danger : Theme.Ink;
+		_licenseHeadline.ForeColor = license.Kind == EntitlementKind.Locked ? Theme.Danger : Theme.Ink;
 	}
 
 	/// <summary>
@@ -1716,7 +1722,6 @@ internal sealed class SettingsForm : Form
 		using FolderBrowserDialog dialog = new()
 		{
 			Description = "Choose where converted files go",
-			UseDescriptionForTitle = true,
 			SelectedPath = _destinationPath
 		};
 		// An empty selection is ignored so the current destination is kept.
@@ -1783,7 +1788,6 @@ internal sealed class SettingsForm : Form
 		using FolderBrowserDialog dialog = new()
 		{
 			Description = "Choose a folder to watch",
-			UseDescriptionForTitle = true
 		};
 		if (dialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrWhiteSpace(dialog.SelectedPath))
 		{

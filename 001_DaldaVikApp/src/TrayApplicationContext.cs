@@ -224,7 +224,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         };
         buy.Click += (_, _) => _host.OpenCheckout();
         _menu.Items.Add(buy);
-        _menu.Items.Add("Check for updates", null, (_, _) => _updates.CheckAsync(verbose: true));
+        _menu.Items.Add("Check for updates", null, (_, _) => _updates.CheckAsync(manual: true));
         _menu.Items.Add(new ToolStripSeparator());
         _menu.Items.Add("Exit", null, (_, _) => ExitThread());
     }

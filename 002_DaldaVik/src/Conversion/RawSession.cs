@@ -2,7 +2,7 @@ using DaldaVik.Settings;
 
 namespace DaldaVik.Conversion;
 
-public enum RawSessionAction { Ask, AutoConvert, Drop, Wait, End }
+public enum RawSessionAction { ShowPrompt, ConvertCurrent, FinishPass, Wait, Done }
 
 /// <summary>
 /// State for one continuous user action that may return several RAW jobs: a multi-file
@@ -133,13 +133,13 @@ public sealed class RawSession
     {
         if (Index < Count)
         {
-            if (CancelAll) return RawSessionAction.Drop;
-            return ApplyAll ? RawSessionAction.AutoConvert : RawSessionAction.Ask;
+            if (CancelAll) return RawSessionAction.FinishPass;
+            return ApplyAll ? RawSessionAction.ConvertCurrent : RawSessionAction.ShowPrompt;
         }
 
         // At the end of the queue, linger briefly for another RAW command.
         if (busy || !GraceElapsed) return RawSessionAction.Wait;
         _ended = true;
-        return RawSessionAction.End;
+        return RawSessionAction.Done;
     }
 }

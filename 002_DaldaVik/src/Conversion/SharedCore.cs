@@ -148,12 +148,12 @@ public static class OutputFolders
     public static string DirectoryFor(string sourceFile, OutputFormat format) => Resolve(sourceFile, null, SubfolderMode.OneFolder, format, FolderName);
 
     public static string Resolve(string sourceFile, string? destination, bool useSubfolder) =>
-        Resolve(sourceFile, destination, useSubfolder ? SubfolderMode.OneFolder : SubfolderMode.Original, OutputFormat.Jpeg, FolderName);
+        Resolve(sourceFile, destination, useSubfolder ? SubfolderMode.OneFolder : SubfolderMode.Off, OutputFormat.Jpeg, FolderName);
 
     public static string Resolve(string sourceFile, string? destination, SubfolderMode mode, OutputFormat format, string? oneFolderName = null)
     {
         string baseDir = BaseDirectory(sourceFile, destination);
-        if (mode == SubfolderMode.Original) return baseDir;
+        if (mode == SubfolderMode.Off) return baseDir;
         string name = NameFor(format, mode, oneFolderName);
         return string.IsNullOrEmpty(name) ? baseDir : Path.Combine(baseDir, name);
     }
@@ -172,7 +172,7 @@ public static class OutputFolders
         string baseDir = BaseDirectory(sourceFile, destination);
         // In Original mode no output folder exists apart from the source folder, so nothing is
         // treated as inside one.
-        if (mode == SubfolderMode.Original) return Array.Empty<string>();
+        if (mode == SubfolderMode.Off) return Array.Empty<string>();
         if (mode == SubfolderMode.OneFolder) return new[] { Path.Combine(baseDir, NormalizeOneFolderName(oneFolderName)) };
         return new[] { Path.Combine(baseDir, JpegFolderName), Path.Combine(baseDir, PngFolderName), Path.Combine(baseDir, GifFolderName) };
     }
@@ -192,7 +192,7 @@ public static class OutputFolders
         string file = OutputPathPlanner.FileBaseName(fileStem + ext, null, maxLongEdge, addSizeToFileName) + ext;
         // Without a destination, "…" stands for the source's folder in the displayed example.
         string baseDir = string.IsNullOrWhiteSpace(destination) ? "…" : destination!.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        string dir = mode == SubfolderMode.Original ? baseDir : Path.Combine(baseDir, NameFor(format, mode, oneFolderName));
+        string dir = mode == SubfolderMode.Off ? baseDir : Path.Combine(baseDir, NameFor(format, mode, oneFolderName));
         return $"Example: {dir}{Path.DirectorySeparatorChar}{file}";
     }
 

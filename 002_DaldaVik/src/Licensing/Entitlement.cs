@@ -18,8 +18,8 @@ public sealed class Entitlement
     /// <summary>
     /// RenewalGrace still allows conversions and counts as licensed.
     /// </summary>
-    public bool AllowsConversion => Kind is EntitlementKind.TrialActive or EntitlementKind.Lifetime or EntitlementKind.RenewalGrace;
-    public bool IsLicensed => Kind is EntitlementKind.Lifetime or EntitlementKind.RenewalGrace;
+    public bool AllowsConversion => Kind is EntitlementKind.Trial or EntitlementKind.Licensed or EntitlementKind.LicensedOffline;
+    public bool IsLicensed => Kind is EntitlementKind.Licensed or EntitlementKind.LicensedOffline;
 
     /// <summary>Show buy/paste UI: trial or never activated (not lifetime).</summary>
     public bool OfferPurchase => !IsLicensed;
@@ -29,7 +29,7 @@ public sealed class Entitlement
             ? "Lifetime license · activated"
             : Kind switch
             {
-                EntitlementKind.TrialActive =>
+                EntitlementKind.Trial =>
                     $"Trial: {(ConversionsRemaining == 1 ? "1 conversion" : $"{ConversionsRemaining} conversions")} left · {(DaysRemaining == 1 ? "1 day" : $"{DaysRemaining} days")}",
                 _ => "Trial ended"
             };

@@ -417,7 +417,7 @@ public sealed class JsonAppStore
         File.Move(temp, path, overwrite: true);
     }
 
-    private T WithLock<T>(string path, Func<T> action)
+    public static T WithLock<T>(string path, Func<T> action)
     {
         var lockPath = path + ".lock";
         // Up to 30 attempts with 40 ms sleeps between them gives roughly 1.2 seconds of waiting

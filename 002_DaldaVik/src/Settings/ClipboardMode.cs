@@ -9,5 +9,5 @@ public enum ClipboardMode
     /// </summary>
     Off = 0,
     Ask = 1,
-    Auto = 2,
+    Automatic = 2,
 }

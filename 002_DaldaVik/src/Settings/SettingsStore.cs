@@ -117,7 +117,7 @@ public sealed class AppSettings
 /// <summary>resize presets: long-edge cap and its label (0 = keep original size).</summary>
 public static class ResizeOptions
 {
-    public static readonly (int Edge, string Label)[] Choices =
+    public static readonly (int MaxLongEdge, string Label)[] Choices =
     {
         (0, "Keep original size"),
         (1920, "Max 1920 px on the long edge"),
