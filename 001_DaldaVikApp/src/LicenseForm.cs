@@ -27,7 +27,7 @@ internal sealed class LicenseForm : Form
         {
             control.Location = new(16, y);
             Controls.Add(control);
-            y += control.GetPreferredSize(new(TextWidth, 0)).Height + gap;
+            y += Math.Max(control.Height, control.GetPreferredSize(new(TextWidth, 0)).Height) + gap;
         }
 
         Place(new Label { Text = UiText.EnterKey, AutoSize = true, Font = Theme.Section, ForeColor = Theme.Ink, BackColor = Theme.Paper, UseMnemonic = false }, 8);
