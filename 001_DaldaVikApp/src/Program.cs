@@ -1,6 +1,7 @@
 using System.Threading;
 using DaldaVik.Conversion;
 using DaldaVik.Platform;
+using System.Runtime.InteropServices;
 
 namespace DaldaVik.App;
 
@@ -9,6 +10,7 @@ internal static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        LoadImageLibraries();
         var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), StoreConfig.AppDataFolderName);
         var verb = args.FirstOrDefault(arg => arg.Equals("--convert-jpg", StringComparison.OrdinalIgnoreCase) ||
                                               arg.Equals("--convert-png", StringComparison.OrdinalIgnoreCase));
@@ -35,6 +37,26 @@ internal static class Program
             showWindow: StartupRegistration.IsShowSettings(args) || !StartupRegistration.IsAutostart(args)));
         return 0;
     }
+
+    /// <summary>
+    /// Under Mono: Magick.NET's native library carries its own GLib, cairo and FontConfig and exports
+    /// them, while libgdiplus uses the system's. Whichever loads second binds to the other's copies
+    /// and aborts the process. So libgdiplus loads first, and the Magick library is then opened so
+    /// that it binds to its own copies.
+    /// </summary>
+    internal static void LoadImageLibraries()
+    {
+        if (Type.GetType("Mono.Runtime") is null) return;
+        using (new Bitmap(1, 1)) { }
+        var native = Path.Combine(AppContext.BaseDirectory, RuntimeInformation.ProcessArchitecture == Architecture.Arm64
+            ? "libMagick.Native-Q8-arm64.dll.so"
+            : "libMagick.Native-Q8-x64.dll.so");
+        const int Now = 2, DeepBind = 8;
+        if (File.Exists(native)) dlopen(native, Now | DeepBind);
+    }
+
+    [DllImport("libdl.so.2")]
+    private static extern IntPtr dlopen(string file, int mode);
 
     /// <summary>
     /// Explorer's verbs: one process per selected file. RAW files to preview go to the running
