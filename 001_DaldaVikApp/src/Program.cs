@@ -1,7 +1,6 @@
-using System.Threading;
+using System.Runtime.InteropServices;
 using DaldaVik.Conversion;
 using DaldaVik.Platform;
-using System.Runtime.InteropServices;
 
 namespace DaldaVik.App;
 
