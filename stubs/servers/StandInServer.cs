@@ -1,10 +1,14 @@
-// Stand-in for AllToJPG's three servers, on this machine only. Run with the .NET SDK:
+// Stand-in for AllToJPG's feedback and update servers, on this machine only. Run with the .NET SDK:
 //   dotnet run stubs/servers/StandInServer.cs -- [--port 8787] [--feedback-log feedback.log]
-//       [--release VERSION INSTALLER HTTPS-URL]
-// and point the program at it with ALLTOJPG_FEEDBACK_URL, ALLTOJPG_LICENSE_URL and
-// ALLTOJPG_UPDATE_URL (README).
+//       [--release VERSION INSTALLER]
+// and point the program at it with ALLTOJPG_FEEDBACK_URL and ALLTOJPG_UPDATE_URL (README).
+// The release's installer is served over TLS on the next port, with a certificate for 127.0.0.1
+// made at start and written as a PEM file, which Mono trusts after `cert-sync --user`.
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -12,6 +16,7 @@ using System.Text.Json.Nodes;
 var port = 8787;
 var feedbackLog = Path.GetFullPath("feedback.log");
 JsonObject? release = null;
+string? installer = null;
 for (var i = 0; i < args.Length; i++)
 {
     switch (args[i])
@@ -21,8 +26,10 @@ for (var i = 0; i < args.Length; i++)
         case "--release":
             // The manifest UpdateManifest.Parse reads: the installer's SHA-256 is computed here.
             var version = args[++i];
-            var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(args[++i]))).ToLowerInvariant();
-            release = new JsonObject { ["version"] = version, ["url"] = args[++i], ["sha256"] = hash, ["notes"] = "Served by the stand-in." };
+            installer = Path.GetFullPath(args[++i]);
+            var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(installer))).ToLowerInvariant();
+            var url = $"https://127.0.0.1:{port + 1}/{Uri.EscapeDataString(Path.GetFileName(installer))}";
+            release = new JsonObject { ["version"] = version, ["url"] = url, ["sha256"] = hash, ["notes"] = "Served by the stand-in." };
             break;
         default: Console.Error.WriteLine("Unknown argument " + args[i]); return 2;
     }
@@ -34,8 +41,13 @@ listener.Prefixes.Add(root);
 listener.Prefixes.Add($"http://localhost:{port}/");
 listener.Start();
 Console.WriteLine($"Feedback: {root}feedback (kept in {feedbackLog})");
-Console.WriteLine($"License proxy: {root}licenses (refuses every key)");
 Console.WriteLine($"Updates: {root}version.json" + (release is null ? " (no release given: 404)" : $" (version {release["version"]})"));
+if (installer is not null)
+    _ = ServeInstaller(installer, port + 1).ContinueWith(task =>
+    {
+        Console.Error.WriteLine("The installer can't be served: " + task.Exception!.InnerException!.Message);
+        Environment.Exit(1);
+    }, TaskContinuationOptions.OnlyOnFaulted);
 
 while (true)
 {
@@ -46,7 +58,6 @@ while (true)
     var (status, answer) = (request.HttpMethod, path) switch
     {
         ("POST", "/feedback") => Feedback(body),
-        ("POST", "/licenses/activate" or "/licenses/validate" or "/licenses/deactivate") => License(path, body),
         ("GET", "/version.json") when release is not null => (200, release.ToJsonString()),
         _ => (404, new JsonObject { ["error"] = $"Nothing is served at {request.HttpMethod} {path}." }.ToJsonString()),
     };
@@ -70,16 +81,41 @@ while (true)
     return (200, new JsonObject { ["ok"] = true }.ToJsonString());
 }
 
-// Licence proxy: no key is known here, so every request is refused, naming what was asked.
-(int, string) License(string path, string body)
+// Download server: the installer over TLS, read when it is asked for.
+async Task ServeInstaller(string file, int tlsPort)
 {
-    string? key = null;
-    try { key = JsonNode.Parse(body)?["key"]?.GetValue<string>(); }
-    catch (Exception error) when (error is JsonException or InvalidOperationException) { }
-    var action = path[(path.LastIndexOf('/') + 1)..];
-    return (404, new JsonObject
+    using var key = RSA.Create(2048);
+    var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    var names = new SubjectAlternativeNameBuilder();
+    names.AddIpAddress(IPAddress.Loopback);
+    request.CertificateExtensions.Add(names.Build());
+    var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+    var pem = Path.Combine(Path.GetTempPath(), $"alltojpg-stand-in-{tlsPort}.pem");
+    File.WriteAllText(pem, certificate.ExportCertificatePem());
+    var tcp = new TcpListener(IPAddress.Loopback, tlsPort);
+    tcp.Start();
+    Console.WriteLine($"Installer: https://127.0.0.1:{tlsPort}/{Path.GetFileName(file)} (certificate {pem})");
+    while (true)
     {
-        ["ok"] = false,
-        ["error"] = $"The license key \"{key}\" is not known, so it can't be used to {action}.",
-    }.ToJsonString());
+        using var client = await tcp.AcceptTcpClientAsync();
+        try
+        {
+            using var tls = new SslStream(client.GetStream());
+            await tls.AuthenticateAsServerAsync(certificate);
+            var reader = new StreamReader(tls, Encoding.ASCII);
+            var line = await reader.ReadLineAsync() ?? "";
+            while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+            var parts = line.Split(' ');
+            var found = parts is ["GET", _, ..] && Uri.UnescapeDataString(parts[1].TrimStart('/')) == Path.GetFileName(file);
+            var bytes = found ? File.ReadAllBytes(file) : Encoding.UTF8.GetBytes("Not found");
+            var head = $"HTTP/1.1 {(found ? "200 OK" : "404 Not Found")}\r\nContent-Type: application/octet-stream\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n";
+            await tls.WriteAsync(Encoding.ASCII.GetBytes(head));
+            await tls.WriteAsync(bytes);
+            Console.WriteLine($"GET (TLS) {(parts.Length > 1 ? parts[1] : "?")} -> {(found ? 200 : 404)}");
+        }
+        catch (Exception error) when (error is IOException or System.Security.Authentication.AuthenticationException)
+        {
+            Console.WriteLine("TLS connection failed: " + error.Message);
+        }
+    }
 }

@@ -3,6 +3,7 @@ using DaldaVik.Conversion;
 using DaldaVik.Licensing;
 using DaldaVik.Platform;
 using DaldaVik.Settings;
+using DaldaVik.Time;
 
 namespace DaldaVik.Tests;
 
@@ -86,24 +87,19 @@ public class AppJobTests
     {
         using var proxy = new FakeServer((path, body) =>
             (404, "{\"ok\": false, \"error\": \"The license key is not known (" + path + ").\"}"));
-        Environment.SetEnvironmentVariable(LicenseProviders.LicenseUrlVariable, proxy.Url + "licenses");
-        try
-        {
-            using (var host = Fixture.Host(new AppSettings()))
-            {
-                Assert.Equal("The license key is not known (/licenses/activate).", await host.ActivateAsync("KEY-1"));
-                Assert.Contains("\"key\":\"KEY-1\"", proxy.Bodies.Single());
-                Assert.False(host.Entitlement.IsLicensed);
-            }
+        var dir = Fixture.TempDir();
+        var store = new JsonAppStore(dir, JsonAppStore.LoadOrCreateMachineId(dir));
+        EntitlementService Service(string apiBase) => new(store,
+            new CreemLicenseProvider(new HttpClient(), CreemOptions.FromConfig() with { ApiBase = apiBase }, Environment.MachineName),
+            new SystemClock());
 
-            Environment.SetEnvironmentVariable(LicenseProviders.LicenseUrlVariable, $"http://127.0.0.1:{FakeServer.FreePort()}/licenses");
-            using (var host = AppHost.Create(Fixture.Root, startWatcher: false))
-                Assert.StartsWith("Couldn't reach the license server.", await host.ActivateAsync("KEY-1"));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(LicenseProviders.LicenseUrlVariable, null);
-        }
+        var service = Service(proxy.Url + "licenses");
+        Assert.Equal("The license key is not known (/licenses/activate).", await service.ActivateAsync("KEY-1", CancellationToken.None));
+        Assert.Contains("\"key\":\"KEY-1\"", proxy.Bodies.Single());
+        Assert.False(service.LoadOffline().IsLicensed);
+
+        Assert.StartsWith("Couldn't reach the license server.",
+            await Service($"http://127.0.0.1:{FakeServer.FreePort()}/licenses").ActivateAsync("KEY-1", CancellationToken.None));
     }
 
     [Fact]
