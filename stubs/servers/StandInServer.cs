@@ -15,25 +15,28 @@ using System.Text.Json.Nodes;
 
 var port = 8787;
 var feedbackLog = Path.GetFullPath("feedback.log");
-JsonObject? release = null;
-string? installer = null;
+string? version = null, installer = null;
 for (var i = 0; i < args.Length; i++)
 {
     switch (args[i])
     {
         case "--port": port = int.Parse(args[++i]); break;
         case "--feedback-log": feedbackLog = Path.GetFullPath(args[++i]); break;
-        case "--release":
-            // The manifest UpdateManifest.Parse reads: the installer's SHA-256 is computed here.
-            var version = args[++i];
-            installer = Path.GetFullPath(args[++i]);
-            var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(installer))).ToLowerInvariant();
-            var url = $"https://127.0.0.1:{port + 1}/{Uri.EscapeDataString(Path.GetFileName(installer))}";
-            release = new JsonObject { ["version"] = version, ["url"] = url, ["sha256"] = hash, ["notes"] = "Served by the stand-in." };
-            break;
+        case "--release": version = args[++i]; installer = Path.GetFullPath(args[++i]); break;
         default: Console.Error.WriteLine("Unknown argument " + args[i]); return 2;
     }
 }
+
+// The manifest UpdateManifest.Parse reads: the installer's SHA-256 is computed here, and its URL
+// is on the download port, which follows the final --port.
+var downloadPort = port + 1;
+JsonObject? release = installer is null ? null : new JsonObject
+{
+    ["version"] = version,
+    ["url"] = $"https://127.0.0.1:{downloadPort}/{Uri.EscapeDataString(Path.GetFileName(installer))}",
+    ["sha256"] = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(installer))).ToLowerInvariant(),
+    ["notes"] = "Served by the stand-in.",
+};
 
 var listener = new HttpListener();
 var root = $"http://127.0.0.1:{port}/";
@@ -43,7 +46,7 @@ listener.Start();
 Console.WriteLine($"Feedback: {root}feedback (kept in {feedbackLog})");
 Console.WriteLine($"Updates: {root}version.json" + (release is null ? " (no release given: 404)" : $" (version {release["version"]})"));
 if (installer is not null)
-    _ = ServeInstaller(installer, port + 1).ContinueWith(task =>
+    _ = ServeInstaller(installer, downloadPort, (string)release!["url"]!).ContinueWith(task =>
     {
         Console.Error.WriteLine("The installer can't be served: " + task.Exception!.InnerException!.Message);
         Environment.Exit(1);
@@ -82,7 +85,7 @@ while (true)
 }
 
 // Download server: the installer over TLS, read when it is asked for.
-async Task ServeInstaller(string file, int tlsPort)
+async Task ServeInstaller(string file, int tlsPort, string url)
 {
     using var key = RSA.Create(2048);
     var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -94,7 +97,7 @@ async Task ServeInstaller(string file, int tlsPort)
     File.WriteAllText(pem, certificate.ExportCertificatePem());
     var tcp = new TcpListener(IPAddress.Loopback, tlsPort);
     tcp.Start();
-    Console.WriteLine($"Installer: https://127.0.0.1:{tlsPort}/{Path.GetFileName(file)} (certificate {pem})");
+    Console.WriteLine($"Installer: {url} (certificate {pem})");
     while (true)
     {
         using var client = await tcp.AcceptTcpClientAsync();
