@@ -88,7 +88,7 @@ while (true)
 async Task ServeInstaller(string file, int tlsPort, string url)
 {
     using var key = RSA.Create(2048);
-    var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    var request = new CertificateRequest($"CN=127.0.0.1, O=stand-in {DateTime.UtcNow:yyyyMMddHHmmss}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
     var names = new SubjectAlternativeNameBuilder();
     names.AddIpAddress(IPAddress.Loopback);
     request.CertificateExtensions.Add(names.Build());
