@@ -4,8 +4,8 @@ using System.IO;
 namespace DaldaVik.App;
 
 /// <summary>
-/// Appends one timestamped line per call; once the file passes 300,000 characters it is cut to its
-/// last 120,000, so the newest entries survive.
+/// Appends one timestamped line per call; once the file passes 300,000 bytes it is cut to its last
+/// 120,000 characters at most, so the newest entries survive.
 /// </summary>
 internal static class AppLog
 {
@@ -21,7 +21,7 @@ internal static class AppLog
             {
                 string all = File.ReadAllText(path);
                 // The cut can start mid-line; only the oldest partial line is affected.
-                File.WriteAllText(path, all[^120_000..]);
+                File.WriteAllText(path, all[^Math.Min(all.Length, 120_000)..]);
             }
         }
         catch (IOException) { }

@@ -118,17 +118,13 @@ internal sealed class ClipboardMonitor : IDisposable
         }
         catch (ExternalException)
         {
-            // Zero forces another attempt on the next tick and also stops RememberSequence from
-            // overwriting it.
+            // Zero forces another attempt on the next tick.
             _lastSequence = 0;   // retry; the clipboard is briefly locked by another app
         }
         catch (Exception exception) { AppLog.Write(_host.Root, "Clipboard: " + exception.Message); }
         finally
         {
             _busy = false;
-            // Runs after our own clipboard write so that write is not seen as new content on the
-            // next tick.
-            RememberSequence();
         }
     }
 
@@ -167,7 +163,6 @@ internal sealed class ClipboardMonitor : IDisposable
         finally
         {
             _busy = false;
-            RememberSequence();
         }
     }
 
@@ -277,7 +272,18 @@ internal sealed class ClipboardMonitor : IDisposable
         dataObject.SetData(StampFormat, false, Convert.ToHexString(SHA256.HashData(jpg)));
         // Copy is true so the data stays available after the app exits; the retries cover other
         // apps briefly locking the clipboard.
-        Clipboard.SetDataObject(dataObject, copy: true, retryTimes: 5, retryDelay: 100);
+        try
+        {
+            Clipboard.SetDataObject(dataObject, copy: true, retryTimes: 5, retryDelay: 100);
+        }
+        catch (Exception)
+        {
+            bitmap.Dispose();
+            throw;
+        }
+        // Only our own write is skipped; content copied while a prompt or conversion ran is still
+        // new on the next tick.
+        RememberSequence();
         _heldBitmap?.Dispose();
         _heldBitmap = bitmap;
     }

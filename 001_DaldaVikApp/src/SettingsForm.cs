@@ -1750,9 +1750,9 @@ internal sealed class SettingsForm : Form
 			return;
 		}
 
-		// The PNG/GIF filter uses the saved setting, read before the save below, so an unsaved
-		// tick of that box does not apply to this drop.
-		IReadOnlyList<string> files = DroppedFiles.Collect(dropped, _host.Settings.ConvertPngAndGif);
+		// The PNG/GIF filter follows the box as the form shows it, like the batch after the save
+		// below.
+		IReadOnlyList<string> files = DroppedFiles.Collect(dropped, _pngGif.Checked);
 		if (files.Count == 0)
 		{
 			_batchStatus.ForeColor = Theme.Danger;

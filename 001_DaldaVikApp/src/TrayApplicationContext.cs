@@ -16,6 +16,8 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private readonly AppHost _host;
     private readonly NotifyIcon _icon;
     private readonly ContextMenuStrip _menu;
+    // One bold font serves every rebuild of the menu.
+    private Font? _boldFont;
     private readonly ClipboardMonitor _clipboard;
     private readonly System.Windows.Forms.Timer _keeper;
     private readonly EventWaitHandle _show;
@@ -173,6 +175,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         _icon.Visible = false;
         _icon.Dispose();
         _menu.Dispose();
+        _boldFont?.Dispose();
         _clipboard.Dispose();
         _keeper.Dispose();
         _show.Dispose();
@@ -204,7 +207,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         if (_clipboard.HasPending)
         {
             // Bold marks that a copied image is waiting.
-            clipboardItem.Font = new Font(_menu.Font, FontStyle.Bold);
+            clipboardItem.Font = _boldFont ??= new Font(_menu.Font, FontStyle.Bold);
         }
         clipboardItem.Click += (_, _) =>
         {

@@ -54,6 +54,9 @@ public class ConversionJobTests
         var copy = host.ConvertFile(jfif, OutputFormat.Jpeg);
         Assert.True(copy.LosslessJpegCopy);
         Assert.Equal(File.ReadAllBytes(jfif), File.ReadAllBytes(copy.OutputPath!));
+        // sysfs takes no new files, even from root: the copy's refusal comes back as a result.
+        var refused = new ImageConverter().Convert(new ConversionRequest { SourcePath = jfif, DestinationDirectory = "/sys", SubfolderMode = SubfolderMode.Off });
+        Assert.False(refused.Success || refused.Retryable);
 
         var large = Fixture.Image(Path.Combine(dir, "large.webp"), 3000, 1000);
         var shrunk = host.ConvertFile(large, OutputFormat.Jpeg, maxLongEdge: 1920);
@@ -78,6 +81,10 @@ public class ConversionJobTests
             Assert.True(again.AlreadyExisted);
             Assert.Equal(shrunk.OutputPath, again.OutputPath);
         }
+
+        // A log of three-byte characters passes 300,000 bytes long before 120,000 characters.
+        File.WriteAllText(Path.Combine(Fixture.Root, "log.txt"), new string('€', 100_001));
+        Assert.True(host.ConvertFile(Fixture.Image(Path.Combine(dir, "logged.webp"))).Success);
 
         Assert.True(host.ConvertFile(Path.Combine(dir, "vanished.webp")).Missing);
         File.WriteAllText(Path.Combine(dir, "notes.txt"), "text");

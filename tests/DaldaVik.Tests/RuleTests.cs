@@ -20,6 +20,8 @@ public class RuleTests
         Assert.Equal(Path.Combine(dir, "AllToJPG"), OutputFolders.Resolve(source, null, SubfolderMode.OneFolder, OutputFormat.Png));
         Assert.Equal(dir, OutputFolders.Resolve(source, null, SubfolderMode.Off, OutputFormat.Png));
         Assert.True(OutputFolders.IsInsideManagedFolder(Path.Combine(dir, "PNG", "photo.png")));
+        Assert.True(OutputFolders.IsInsideAnyOutputFolder(Path.Combine(dir, "JPG", "photo.jpg"), null, SubfolderMode.ByFormat));
+        Assert.False(OutputFolders.IsInsideAnyOutputFolder(source, null, SubfolderMode.ByFormat));
         Assert.Equal("photo-1920", OutputPathPlanner.FileBaseName(source, null, 1920, addSizeToFileName: true));
         Assert.Equal(Path.Combine(dir, "photo-2.webp"), OutputPathPlanner.ResolveForWrite(source, dir, ".webp", out _));
 

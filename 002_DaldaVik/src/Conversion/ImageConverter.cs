@@ -306,6 +306,10 @@ public sealed class ImageConverter
         {
             return ConversionResult.Fail("Couldn't copy this JFIF file. " + error.Message, retryable: true);
         }
+        catch (UnauthorizedAccessException error)
+        {
+            return ConversionResult.Fail("AllToJPG doesn't have permission to change this file. " + error.Message, false);
+        }
         finally
         {
             // Removes the temporary file on every path; after a successful move it no longer

@@ -38,9 +38,9 @@ public sealed class RecentOutputs
         if (string.IsNullOrWhiteSpace(path)) return false;
         if (_written.TryGetValue(Normalize(path), out var at))
         {
-            // An expired entry is removed lazily when it is looked up.
+            // An expired entry is removed lazily when it is looked up, unless it was renewed since.
             if (_clock() - at <= _window) return true;
-            _written.TryRemove(Normalize(path), out _);
+            ((ICollection<KeyValuePair<string, DateTime>>)_written).Remove(new KeyValuePair<string, DateTime>(Normalize(path), at));
         }
         return false;
     }
@@ -50,7 +50,7 @@ public sealed class RecentOutputs
         DateTime now = _clock();
         foreach (var entry in _written)
         {
-            if (now - entry.Value > _window) _written.TryRemove(entry.Key, out _);
+            if (now - entry.Value > _window) ((ICollection<KeyValuePair<string, DateTime>>)_written).Remove(entry);
         }
     }
 

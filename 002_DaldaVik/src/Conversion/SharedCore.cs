@@ -179,7 +179,9 @@ public static class OutputFolders
 
     public static bool IsInsideAnyOutputFolder(string path, string? destination, SubfolderMode mode, string? oneFolderName = null)
     {
-        foreach (var candidate in PossibleDirectories(path, destination, mode, oneFolderName))
+        // An output folder sits beside its source, so the file's own folder stands in for the
+        // source: with no destination the candidates are that folder's siblings.
+        foreach (var candidate in PossibleDirectories(Path.GetDirectoryName(Path.GetFullPath(path)) ?? path, destination, mode, oneFolderName))
         {
             if (IsInsideDirectory(path, candidate)) return true;
         }
