@@ -3,6 +3,8 @@ using DaldaVik.Licensing;
 
 namespace DaldaVik.App;
 
+internal readonly record struct RawInboxItem(string Path, OutputFormat? Format);
+
 /// <summary>
 /// The RAW files that processes started from Explorer hand to the running tray or to the headless
 /// RAW batch: one "format TAB path" line per file in the data root, the format empty when the

@@ -4,7 +4,13 @@ using DaldaVik.Settings;
 
 namespace DaldaVik.App;
 
-internal readonly record struct RawInboxItem(string Path, OutputFormat? Format);
+internal enum RawPreviewChoice
+{
+    Convert,
+    ConvertAll,
+    Skip,
+    CancelAll
+}
 
 /// <summary>
 /// The defaults match the form's defaults: quality 90, no resize, GPS kept.

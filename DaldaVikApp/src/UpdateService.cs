@@ -201,3 +201,8 @@ internal sealed class UpdateService
         return client;
     }
 }
+
+internal enum UpdateCheckOutcome
+{
+    UpToDate, Failed, NewVersionDeclined, DownloadFailed, Installing, AlreadyChecking
+}
