@@ -23,7 +23,7 @@ internal sealed class ClipboardMonitor : IDisposable
 
     // The in-memory formats browsers write when an image is the thing copied
     // rather than a link to one.
-    private static readonly (string Format, string Type)[] InlineFormats =
+    private static readonly (string Format, string Extension)[] InlineFormats =
     {
         ("image/webp", ".webp"), ("image/avif", ".avif"),
         ("image/heic", ".heic"), ("image/heif", ".heif"),
@@ -326,14 +326,14 @@ internal sealed class ClipboardMonitor : IDisposable
         string baseName = BaseNameFrom(sourceUrl);
 
         // WebP, AVIF and HEIC can arrive as their own encoded type.
-        foreach (var (format, type) in InlineFormats)
+        foreach (var (format, extension) in InlineFormats)
         {
             if (!dataObject.GetDataPresent(format)) continue;
             byte[]? bytes = ReadData(dataObject.GetData(format));
             if (bytes is { Length: > 0 })
             {
-                candidate = new Candidate { Bytes = bytes, Extension = type, BaseName = baseName,
-                    Description = "A " + type.TrimStart('.').ToUpperInvariant() + " image was copied." };
+                candidate = new Candidate { Bytes = bytes, Extension = extension, BaseName = baseName,
+                    Description = "A " + extension.TrimStart('.').ToUpperInvariant() + " image was copied." };
                 return true;
             }
         }
