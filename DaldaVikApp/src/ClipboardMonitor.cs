@@ -169,7 +169,7 @@ internal sealed class ClipboardMonitor : IDisposable
     /// <summary>A notification that names the saved file opens its folder when clicked.</summary>
     public void NotifyResult(string message)
     {
-        if (LastOutputPath != null) _host.Notify(message + " Click to open folder.", LastOutputPath);
+        if (LastOutputPath != null) _host.Notify(message + AppHost.OpenFolderHint, LastOutputPath);
         else _host.Notify(message, null);
     }
 

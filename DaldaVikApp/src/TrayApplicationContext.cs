@@ -78,7 +78,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
             }
 
             var folder = _host.LastBatchOutput;
-            ShowBalloon(4000, folder is null ? summary : summary + " Click to open folder.", folder);
+            ShowBalloon(4000, folder is null ? summary : summary + AppHost.OpenFolderHint, folder);
         }, null);
         host.ConvertRawBatch = (files, format, quality, maxLongEdge, removeGps, poll) =>
             host.TryBeginBatch(
