@@ -373,7 +373,7 @@ internal sealed class SettingsForm : Form
 		_conversionFile.AutoEllipsis = true;
 		_conversionFile.ForeColor = Theme.Muted;
 		_conversionFile.BackColor = Theme.Card;
-		_conversionFile.Location = new Point(16, FooterHeight);
+		_conversionFile.Location = new Point(16, 58);
 		_conversionFile.Size = new Size(740, 20);
 		_conversionFile.UseMnemonic = false;
 
@@ -690,7 +690,7 @@ internal sealed class SettingsForm : Form
 
 		page.Controls.Add(choose);
 		page.Controls.Add(clear);
-		y += SummaryHeight;
+		y += 44;
 
 		page.Controls.Add(new Label
 		{
@@ -725,8 +725,7 @@ internal sealed class SettingsForm : Form
 		StyleRadio(_jpeg, "JPG");
 		StyleRadio(_png, "PNG");
 		_jpeg.Location = new Point(4, y);
-		// Uses HeaderHeight (100) just as an x offset for the PNG radio.
-		_png.Location = new Point(HeaderHeight, y);
+		_png.Location = new Point(100, y);
 		page.Controls.Add(_jpeg);
 		page.Controls.Add(_png);
 		y += 32;
