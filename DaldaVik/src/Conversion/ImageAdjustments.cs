@@ -58,9 +58,9 @@ public static class ImageAdjustments
         var ratio = (double)maxLongEdge / Math.Max(width, height);
         // Each edge is clamped to at least 1, so for example 4000x10 limited to 1000 comes out as
         // 1000x3, and a 1 px edge never becomes 0.
-        var planned = (uint)Math.Max(1, Math.Round(width * ratio));
+        var plannedWidth = (uint)Math.Max(1, Math.Round(width * ratio));
         var plannedHeight = (uint)Math.Max(1, Math.Round(height * ratio));
-        return (planned, plannedHeight);
+        return (plannedWidth, plannedHeight);
     }
 
     /// <summary>

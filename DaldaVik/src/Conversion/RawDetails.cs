@@ -68,12 +68,12 @@ public static class RawDetails
                 text.Trim(),
                 Invariant,
                 DateTimeStyles.RoundtripKind,
-                out DateTimeOffset local))
+                out DateTimeOffset taken))
             return null;
 
         // RoundtripKind keeps a Z or +03:00 offset, so "2024-05-01T10:00+03:00" prints as 07:00
         // UTC moved into this computer's zone.
-        return local.ToLocalTime().ToString("yyyy-MM-dd HH:mm", Invariant);
+        return taken.ToLocalTime().ToString("yyyy-MM-dd HH:mm", Invariant);
     }
 
     private static string? FormatApertureRange(double minimum, double maximum)
