@@ -258,10 +258,9 @@ public sealed class ImageConverter
     /// </summary>
     private static string PlanOutput(ConversionRequest request, string source, OutputFormat format, string extension, out bool already)
     {
-        string destination = request.OutputDirectory(format);
         return OutputPathPlanner.ResolveForWrite(
             source,
-            destination,
+            request.OutputDirectory(format),
             extension,
             out already,
             request.PlannedBaseName,
@@ -275,7 +274,6 @@ public sealed class ImageConverter
     {
         // The result is already-converted when an up-to-date output exists; the original is then
         // never deleted.
-        bool deleteWhenDone = request.DeleteOriginal;
         string destination = PlanOutput(request, source, OutputFormat.Jpeg, ".jpg", out bool existing);
         if (existing)
             return Already(destination, OutputFormat.Jpeg, lossless: true);
@@ -291,7 +289,7 @@ public sealed class ImageConverter
 
             // The original is removed only after the output is committed, and a failed removal is
             // a warning, not a failure.
-            string? warning = deleteWhenDone ? TryDelete(source) : null;
+            string? warning = request.DeleteOriginal ? TryDelete(source) : null;
             return new ConversionResult
             {
                 Success = true,
@@ -340,7 +338,7 @@ public sealed class ImageConverter
             image.Orientation = OrientationType.TopLeft;
 
             // Runs before ImageAdjustments, so a GPS strip still applies to the copied profile.
-            ImageConverter.CopyCameraExif(image);
+            CopyCameraExif(image);
             ImageAdjustments.Apply(image, request.MaxLongEdge, request.RemoveGps);
 
             if (wantsPng)
@@ -429,7 +427,6 @@ public sealed class ImageConverter
         ConversionRequest request,
         CancellationToken cancellationToken)
     {
-        bool deleteWhenDone = request.DeleteOriginal;
         string destination = PlanOutput(request, source, OutputFormat.Gif, ".gif", out bool existing);
         if (existing)
             return Already(destination, OutputFormat.Gif, animation: true);
@@ -448,7 +445,7 @@ public sealed class ImageConverter
             frames.Write(temp, MagickFormat.Gif);
             CommitOutput(temp, destination, cancellationToken);
 
-            string? warning = deleteWhenDone ? TryDelete(source) : null;
+            string? warning = request.DeleteOriginal ? TryDelete(source) : null;
             return new ConversionResult
             {
                 Success = true,
