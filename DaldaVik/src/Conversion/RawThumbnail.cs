@@ -4,7 +4,7 @@ namespace DaldaVik.Conversion;
 
 /// <summary>
 /// Preview support for RAW files: whether an embedded preview is a JPEG, and which
-/// orientation to trust for it. Callers pass the raw bytes and MagickNet's orientation
+/// orientation to trust for it. Callers pass the raw bytes and Magick.NET's orientation
 /// values, so these decisions stay testable on their own.
 /// </summary>
 public static class RawThumbnail
