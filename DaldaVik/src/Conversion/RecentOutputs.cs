@@ -36,11 +36,12 @@ public sealed class RecentOutputs
     public bool Contains(string path)
     {
         if (string.IsNullOrWhiteSpace(path)) return false;
-        if (_written.TryGetValue(Normalize(path), out var at))
+        var key = Normalize(path);
+        if (_written.TryGetValue(key, out var at))
         {
             // An expired entry is removed lazily when it is looked up, unless it was renewed since.
             if (_clock() - at <= _window) return true;
-            ((ICollection<KeyValuePair<string, DateTime>>)_written).Remove(new KeyValuePair<string, DateTime>(Normalize(path), at));
+            ((ICollection<KeyValuePair<string, DateTime>>)_written).Remove(new KeyValuePair<string, DateTime>(key, at));
         }
         return false;
     }
